@@ -75,13 +75,13 @@ internal static class VoiceInputWindows {
         // Flag 0x10 marks injected keystrokes; they are ignored so synthesized input cannot press
         // or release the shortcut. Keys are matched by scan code, so the same physical key is
         // found whatever the keyboard layout.
-        if (code >= 0) { int id = message.ToInt32(); var hook = (Keyboard)Marshal.PtrToStructure(data, typeof(Keyboard)); bool down = id == 256 || id == 260, up = id == 257 || id == 261; string name; if ((hook.Flags & 0x10) == 0 && Keys.TryGetValue(hook.ScanCode, out name) && (down || up)) Input(name, down, Modified()); }
+        if (code >= 0) { int id = message.ToInt32(); var hook = (Keyboard)Marshal.PtrToStructure(data, typeof(Keyboard)); bool down = id == KeyDown || id == SysKeyDown, up = id == KeyUp || id == SysKeyUp; string name; if ((hook.Flags & 0x10) == 0 && Keys.TryGetValue(hook.ScanCode, out name) && (down || up)) Input(name, down, Modified()); }
         return CallNextHookEx(IntPtr.Zero, code, message, data);
     }
     private static IntPtr OnMouse(int code, IntPtr message, IntPtr data) {
         // Flag 1 marks injected mouse events. Only middle and X buttons are handled; left and
         // right clicks are never reported.
-        int id = message.ToInt32(); if (code >= 0 && (id == 519 || id == 520 || id == 523 || id == 524)) { var hook = (Mouse)Marshal.PtrToStructure(data, typeof(Mouse)); if ((hook.Flags & 1) == 0) Input(MouseName(id, hook.Data), id == 519 || id == 523, Modified()); }
+        int id = message.ToInt32(); if (code >= 0 && (id == MiddleDown || id == MiddleUp || id == ExtraDown || id == ExtraUp)) { var hook = (Mouse)Marshal.PtrToStructure(data, typeof(Mouse)); if ((hook.Flags & 1) == 0) Input(MouseName(id, hook.Data), id == MiddleDown || id == ExtraDown, Modified()); }
         return CallNextHookEx(IntPtr.Zero, code, message, data);
     }
     private static bool Supported(string name) { return name == "MouseMiddle" || name == "MouseBack" || name == "MouseForward" || Keys.ContainsValue(name); }
@@ -105,7 +105,7 @@ internal static class VoiceInputWindows {
         if (args.Length == 1 && args[0] == "--self-test") {
             // The self-test first checks button decoding and rejects MouseLeft, then runs the
             // press and release state machine below against downs and ups.
-            if (MouseName(523, 0x00010000) != "MouseBack" || MouseName(524, 0x00020000) != "MouseForward" || Keys[67] != "F9" || Supported("MouseLeft")) return 1;
+            if (MouseName(ExtraDown, 0x00010000) != "MouseBack" || MouseName(ExtraUp, 0x00020000) != "MouseForward" || Keys[67] != "F9" || Supported("MouseLeft")) return 1;
             testing = true; selected = "MouseForward"; waitForRelease = true;
             // Ignore an already-held button, ignore OS key repeats, then release normally.
             Input("MouseForward", true, false); if (held || downs != 0) return 1;
