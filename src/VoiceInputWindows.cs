@@ -85,7 +85,7 @@ internal static class VoiceInputWindows {
         return CallNextHookEx(IntPtr.Zero, code, message, data);
     }
     private static bool Supported(string name) { return name == "MouseMiddle" || name == "MouseBack" || name == "MouseForward" || Keys.ContainsValue(name); }
-    private static bool InitiallyHeld(string name) {
+    private static bool PhysicallyHeld(string name) {
         if (name == "MouseMiddle") return (GetAsyncKeyState(0x04)&32768) != 0;
         if (name == "MouseBack" || name == "MouseForward") return (GetAsyncKeyState(name == "MouseBack" ? 0x05 : 0x06)&32768) != 0;
         // MapVirtualKey type 1 converts the stored scan code to a virtual key, because
@@ -99,7 +99,7 @@ internal static class VoiceInputWindows {
         if (!capture && (held || waitForRelease) && !physicalHeld) Input(selected, false, false);
     }
     private static void CheckRelease(IntPtr window, uint message, UIntPtr timer, uint time) {
-        if (!capture && (held || waitForRelease)) ReleaseIfMissing(InitiallyHeld(selected));
+        if (!capture && (held || waitForRelease)) ReleaseIfMissing(PhysicallyHeld(selected));
     }
     private static int Main(string[] args) {
         if (args.Length == 1 && args[0] == "--self-test") {
@@ -138,7 +138,7 @@ internal static class VoiceInputWindows {
         // Listening may begin with the button already held; wait for its
         // release before accepting a new press. Capture ignores it instead,
         // because the button may be held while assigning it.
-        if (!capture) waitForRelease = InitiallyHeld(selected);
+        if (!capture) waitForRelease = PhysicallyHeld(selected);
         // Quit the message loop once the parent closes our stdin.
         var input = new Thread(() => { while (Console.Read() != -1) {} PostThreadMessage(thread, 0x0012, UIntPtr.Zero, IntPtr.Zero); }) { IsBackground = true };
         input.Start();
