@@ -69,7 +69,7 @@ internal static class VoiceInputWindows {
         // A release always clears waitForRelease, so a button held at startup becomes usable after
         // its first release; "up" is emitted only if "down" was emitted.
         if (!down) { waitForRelease = false; if (held) { held = false; Emit("up"); } }
-    else if (!held && !waitForRelease && (!modified || name.StartsWith("Mouse"))) { held = true; Emit("down"); }
+        else if (!held && !waitForRelease && (!modified || name.StartsWith("Mouse"))) { held = true; Emit("down"); }
     }
     private static IntPtr OnKeyboard(int code, IntPtr message, IntPtr data) {
         // Flag 0x10 marks injected keystrokes; they are ignored so synthesized input cannot press
@@ -154,7 +154,7 @@ internal static class VoiceInputWindows {
         KillTimer(IntPtr.Zero, timer);
         // Emitted after the loop ends, so the parent always gets an up for a down, even when it
         // closes stdin during a hold.
-        if (held) Emit("up"); // Pair a pending down with an up before exiting.
+        if (held) Emit("up");
         UnhookWindowsHookEx(keyboard); UnhookWindowsHookEx(mouse);
         return result < 0 ? 1 : 0;
     }
