@@ -19,7 +19,8 @@ typedef struct { int x, y; } Point;
 typedef struct { void *window; unsigned message; uintptr_t wparam; intptr_t lparam; unsigned time; Point position; unsigned private_; } Message;
 typedef struct { unsigned virtual_key, scan_code, flags, time; uintptr_t extra; } Keyboard;
 typedef struct { Point position; unsigned data, flags, time; uintptr_t extra; } Mouse;
-enum { KeyboardHook = 13, MouseHook = 14, Quit = 0x12, Timer = 0x113 };
+enum { KeyboardHook = 13, MouseHook = 14, Quit = 0x12, Timer = 0x113, Queued = 16 };
+enum { KeyDown = 256, KeyUp = 257, SysKeyDown = 260, SysKeyUp = 261, MiddleDown = 519, MiddleUp = 520, ExtraDown = 523, ExtraUp = 524 };
 
 static Hook keyboard, mouse;
 static FILE *input;
@@ -27,7 +28,7 @@ static char down[256];
 static TimerProc timer;
 static unsigned interval;
 static long due;
-static Message posted[16];
+static Message posted[Queued];
 static int count;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t wake = PTHREAD_COND_INITIALIZER;
@@ -51,12 +52,12 @@ static void event(char *line, int deliver) {
     if (strcmp(kind, "key") == 0) {
         Keyboard hook = { layout(value), value, flags, now(), 0 };
         if (deliver && keyboard) keyboard(0, message, (intptr_t)&hook);
-        if (hook.virtual_key && (message == 256 || message == 260 || message == 257 || message == 261)) down[hook.virtual_key] = message == 256 || message == 260;
+        if (hook.virtual_key && (message == KeyDown || message == SysKeyDown || message == KeyUp || message == SysKeyUp)) down[hook.virtual_key] = message == KeyDown || message == SysKeyDown;
     } else if (strcmp(kind, "mouse") == 0) {
         Mouse hook = { { 0, 0 }, value, flags, now(), 0 };
         if (deliver && mouse) mouse(0, message, (intptr_t)&hook);
-        if (message == 519 || message == 520) down[4] = message == 519;
-        if ((message == 523 || message == 524) && (value >> 16 == 1 || value >> 16 == 2)) down[4 + (value >> 16)] = message == 523;
+        if (message == MiddleDown || message == MiddleUp) down[4] = message == MiddleDown;
+        if ((message == ExtraDown || message == ExtraUp) && (value >> 16 == 1 || value >> 16 == 2)) down[4 + (value >> 16)] = message == ExtraDown;
     }
 }
 // Reads the complete lines appended since the last read; a line still being written waits.
@@ -85,7 +86,7 @@ int KillTimer(void *window, uintptr_t id) { if (!timer) return 0; timer = NULL; 
 int PeekMessage(Message *message, void *window, unsigned min, unsigned max, unsigned remove) { return 0; }
 int PostThreadMessage(unsigned thread, unsigned message, uintptr_t wparam, intptr_t lparam) {
     pthread_mutex_lock(&lock);
-    int room = count < 16;
+    int room = count < Queued;
     if (room) { posted[count++] = (Message){ NULL, message, wparam, lparam, now(), { 0, 0 }, 0 }; pthread_cond_signal(&wake); }
     pthread_mutex_unlock(&lock);
     return room;
